@@ -160,7 +160,7 @@ namespace landelia {
 				myCommand.Parameters.AddWithValue("@tid",getid());
 				myCommand.ExecuteNonQuery();
 				myConnection.Close();
-				ms="启动成功";
+				ms="删除成功";
 				} catch(Exception ex) {
 					ms="操作失败 :"+ex.Message;
 				}
