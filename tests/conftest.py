@@ -49,7 +49,8 @@ class Db:
 
     def table(self, name, host="localhost", db="content", isa="a", mode="manu", rows=()):
         """A content table (as web/build_t.txt makes it), registered in datatable; returns its id."""
-        self.run("create table if not exists %s (id integer primary key autoincrement, url nvarchar(255),"
+        self.run("drop table if exists " + name, db=db)
+        self.run("create table %s (id integer primary key autoincrement, url nvarchar(255),"
                  " con ntext, tit nvarchar(255), dt datetime default (datetime('now','localtime')))" % name, db=db)
         for url, con, tit, dt in rows:
             self.run("insert into %s (url,con,tit,dt) values (?,?,?,?)" % name, url, con, tit, dt, db=db)
