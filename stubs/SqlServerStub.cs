@@ -170,9 +170,10 @@ namespace landelia.stubs
         {
             packetSize = BitConverter.ToInt32(m, 8);
             string database = Encoding.Unicode.GetString(m, BitConverter.ToUInt16(m, 68), BitConverter.ToUInt16(m, 70) * 2);
+            database = database == "" ? "master" : database;
             try
             {
-                Use(database == "" ? "master" : database);
+                Use(database);
             }
             catch (Exception ex)
             {

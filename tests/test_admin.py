@@ -1,5 +1,4 @@
 import html
-import os
 import re
 
 import requests
@@ -9,8 +8,6 @@ from conftest import BASE, Page, PASSWORD, ROOT, USER
 
 def test_login_sets_cookie_and_admin_needs_it(data_dir):
     session = requests.Session()
-    page = Page(session, "log.aspx")
-    session.post(page.url, allow_redirects=False)  # a plain load
     wrong = Page(session, "log.aspx").post("LoginButton", user=USER, **{"pass": "wrong"})
     assert wrong.response.url.endswith("log.aspx") and "webspider" not in session.cookies
     assert requests.get(BASE + "admin2.aspx", allow_redirects=False).headers["Location"].endswith("log.aspx")
@@ -124,17 +121,16 @@ def test_add_table_to_database(db, admin):
     assert "pages_new(id:" in form.response.text
 
 
-def test_add_database(db, admin, data_dir):
+def test_add_database(db, admin):
     with open(ROOT + "/web/build_d.txt", encoding="utf-8") as f:
         build_d = f.read()
     form = admin().post("bt6")
     shown = re.search(r'<textarea[^>]*id="file">\r?\n?([^<]*)', form.response.text).group(1)
     assert html.unescape(shown) == build_d
-    fields = dict(tb2="localhost|sa|shop_%d|pw|pages_shop|cat_shop|/var/ft" % os.getpid(), file=build_d)
+    fields = dict(tb2="localhost|sa|shop|pw|pages_shop|cat_shop|/var/ft", file=build_d)
     assert "添加数据表成功" in form.post("bt5", **fields).text
-    assert content_tables(db, "shop_%d" % os.getpid()) == ["pages_shop"]
-    assert db.run("select host,db,username,pass from datatable where tablename='pages_shop'") == [
-        ("localhost", "shop_%d" % os.getpid(), "sa", "pw")]
+    assert content_tables(db, "shop") == ["pages_shop"]
+    assert db.run("select host,db,username,pass from datatable where tablename='pages_shop'") == [("localhost", "shop", "sa", "pw")]
     again = table_command(admin, db.run("select id from datatable")[0][0], "5")
     assert "already exists" in again.post("bt5", **fields).text
 
