@@ -219,7 +219,9 @@ namespace landelia.stubs
             int pos = BitConverter.ToInt32(m, 0);
             int nameLength = BitConverter.ToUInt16(m, pos);
             pos += 2;
-            string procedure = nameLength == 0xFFFF ? "sp_" + BitConverter.ToUInt16(m, pos) : Encoding.Unicode.GetString(m, pos, nameLength * 2);
+            // A procedure is named, or numbered where it is a well-known one (10: sp_executesql).
+            string procedure = nameLength != 0xFFFF ? Encoding.Unicode.GetString(m, pos, nameLength * 2)
+                : BitConverter.ToUInt16(m, pos) == 10 ? "sp_executesql" : "#" + BitConverter.ToUInt16(m, pos);
             pos += nameLength == 0xFFFF ? 4 : nameLength * 2 + 2;
             List<SqliteParameter> parameters = new List<SqliteParameter>();
             while (pos < m.Length)
@@ -256,7 +258,7 @@ namespace landelia.stubs
                 object text = isNull ? (object)DBNull.Value : Encoding.Unicode.GetString(value.ToArray());
                 parameters.Add(new SqliteParameter(name, text));
             }
-            if ((procedure != "sp_10" && procedure.ToLowerInvariant() != "sp_executesql") || parameters.Count < 1)
+            if (procedure.ToLowerInvariant() != "sp_executesql" || parameters.Count < 1)
             {
                 WriteError(w, 2812, "Could not find stored procedure '" + procedure + "'.");
                 WriteDone(w, 2, 0, 0);

@@ -1,6 +1,7 @@
 import html
 import os
 import re
+import shutil
 import sqlite3
 import subprocess
 import tempfile
@@ -30,6 +31,7 @@ def data_dir():
         yield data
     finally:
         subprocess.run(["make", "stop"], cwd=ROOT)
+        shutil.rmtree(data)
 
 
 class Db:
