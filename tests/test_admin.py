@@ -25,16 +25,16 @@ def test_overview_tree_of_hosts_databases_tables_and_spiders(db, admin):
     c = db.table("pages_c", host="127.0.0.1", db="other")
     db.spider(7, "pages_a", comm="b", ismain="main")
     db.spider(8, "pages_a")
-    html = admin().response.text
-    assert html.count("[localhost]") == 1 and html.count("[127.0.0.1]") == 1
-    assert html.count("db.gif>content") == 1 and "db.gif>other" in html
+    page = admin().response.text
+    assert page.count("[localhost]") == 1 and page.count("[127.0.0.1]") == 1
+    assert page.count("db.gif>content") == 1 and "db.gif>other" in page
     for tid, table, mode in ((a, "pages_a", "manu"), (b, "pages_b", "auto"), (c, "pages_c", "manu")):
-        assert "admin2.aspx?action=dotb&id=%d&mode=%s>" % (tid, mode) in html
-        assert "%s(id:%d)" % (table, tid) in html
-    assert html.count("yes.gif") == 2
-    assert "action=dotid&id=7&mode=main><img border=0 src=sp.gif>7</a><b>&nbsp;&nbspmain" in html
-    assert "action=dotid&id=8&mode=norm><img border=0 src=sp.gif>8</a><b>&nbsp;&nbspnorm" in html
-    assert html.count("'st.gif'") == 1 and html.count("'stop.gif'") == 1
+        assert "admin2.aspx?action=dotb&id=%d&mode=%s>" % (tid, mode) in page
+        assert "%s(id:%d)" % (table, tid) in page
+    assert page.count("yes.gif") == 2
+    assert "action=dotid&id=7&mode=main><img border=0 src=sp.gif>7</a><b>&nbsp;&nbspmain" in page
+    assert "action=dotid&id=8&mode=norm><img border=0 src=sp.gif>8</a><b>&nbsp;&nbspnorm" in page
+    assert page.count("'st.gif'") == 1 and page.count("'stop.gif'") == 1
 
 
 def spider_row(db, tid):

@@ -6,8 +6,9 @@ import requests
 from conftest import BASE, Page
 
 
-def search(session, keyword, opor="0", a="1"):
-    return session.get(BASE + "se.aspx?keyword=%s&opor=%s&a=%s" % (quote(keyword), opor, a))
+def search(session, keyword, opor="0"):
+    """A new search from the form of index.htm."""
+    return session.get(BASE + "se.aspx?keyword=%s&opor=%s&a=1" % (quote(keyword), opor))
 
 
 def urls(response):
