@@ -22,6 +22,8 @@ def test_search_and_or_over_active_tables_with_paging(db):
                                           for i in range(12)])
     db.table("pages_c", isa="u", rows=[("http://c/1", "苹果 香蕉", "灭活", "2026-01-01")])
     s = requests.Session()
+    form = s.get(BASE).text
+    assert all(f in form for f in ('action="se.aspx"', 'name="keyword"', 'name="opor"', 'name="a" value="1"'))
     both = search(s, "苹果 香蕉")
     assert urls(both) == ["http://a/1"] and "预计一共有<b>2个结果</b>" in both.text
     either = search(s, "苹果 香蕉", opor="1")
