@@ -320,7 +320,10 @@ namespace landelia.stubs
                 {
                     throw new Exception("Database '" + m.Groups[1].Value + "' already exists. Choose a different database name.");
                 }
-                new SqliteConnection("Data Source=" + DbPath(m.Groups[1].Value)).Open();
+                using (SqliteConnection created = new SqliteConnection("Data Source=" + DbPath(m.Groups[1].Value)))
+                {
+                    created.Open();
+                }
                 WriteDone(w, more, 0, 0);
                 return;
             }
