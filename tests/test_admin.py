@@ -116,7 +116,7 @@ def test_add_table_to_database(db, admin):
     form = table_command(admin, a, "1")
     assert 'value="表名|全文目录名|全文目录路径"' in form.response.text
     form.post("bt4", tb2="pages_new|cat_new|/var/ft")
-    assert "pages_new" in content_tables(db)
+    assert "添加数据表成功" in form.text and "pages_new" in content_tables(db)
     assert db.run("select host,db,isa,mode from datatable where tablename='pages_new'") == [("localhost", "content", "u", "manu")]
     assert "pages_new(id:" in form.response.text
 
@@ -128,7 +128,7 @@ def test_add_database(db, admin):
     shown = re.search(r'<textarea[^>]*id="file">\r?\n?([^<]*)', form.response.text).group(1)
     assert html.unescape(shown) == build_d
     fields = dict(tb2="localhost|sa|shop|pw|pages_shop|cat_shop|/var/ft", file=build_d)
-    assert "添加数据表成功" in form.post("bt5", **fields).text
+    assert "添加数据库成功" in form.post("bt5", **fields).text
     assert content_tables(db, "shop") == ["pages_shop"]
     assert db.run("select host,db,username,pass from datatable where tablename='pages_shop'") == [("localhost", "shop", "sa", "pw")]
     again = table_command(admin, db.run("select id from datatable")[0][0], "5")

@@ -824,7 +824,7 @@ namespace landelia {
 				myCommand.Parameters.AddWithValue("@pass",SplitStr[3]);
 				myCommand.ExecuteNonQuery();
 				myConnection.Close();
-				ms="添加数据表成功";
+				ms="添加数据库成功";
 			} catch(Exception ex) {
 				ms="操作失败 :"+ex.Message;
 			}
@@ -913,7 +913,7 @@ namespace landelia {
 				myConnection.Close();	
 
 				
-				ms="添加数据库成功";
+				ms="添加数据表成功";
 			} catch(Exception ex) {
 				ms="操作失败 :"+ex.Message;
 			}
