@@ -49,15 +49,15 @@ class Db:
         finally:
             conn.close()
 
-    def table(self, name, host="localhost", db="content", isa="a", mode="manu", rows=()):
+    def table(self, name, host="localhost", db="content", isa="a", mode="manu", rows=(), dt="2026-01-01 00:00:00"):
         """A content table (as web/build_t.txt makes it), registered in datatable; returns its id."""
         self.run("drop table if exists " + name, db=db)
         self.run("create table %s (id integer primary key autoincrement, url nvarchar(255),"
                  " con ntext, tit nvarchar(255), dt datetime default (datetime('now','localtime')))" % name, db=db)
-        for url, con, tit, dt in rows:
-            self.run("insert into %s (url,con,tit,dt) values (?,?,?,?)" % name, url, con, tit, dt, db=db)
-        self.run("insert into datatable (tablename,host,db,username,pass,isa,mode) values (?,?,?,'sa','pw',?,?)",
-                 name, host, db, isa, mode)
+        for row in rows:
+            self.run("insert into %s (url,con,tit,dt) values (?,?,?,?)" % name, *row, db=db)
+        self.run("insert into datatable (tablename,host,db,username,pass,isa,mode,dt) values (?,?,?,'sa','pw',?,?,?)",
+                 name, host, db, isa, mode, dt)
         return self.run("select max(id) from datatable")[0][0]
 
     def spider(self, tid, table, comm="s", ismain="norm", host="localhost", db="content"):

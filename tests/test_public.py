@@ -17,7 +17,7 @@ def urls(response):
 
 def test_search_and_or_over_active_tables_with_paging(db):
     db.table("pages_a", rows=[("http://a/1", "苹果 香蕉", "水果", "2026-01-03 10:00:00"),
-                              ("http://a/2", "香蕉", "香蕉页", "2026-01-02 10:00:00")])
+                              ("http://a/2", "香蕉", "香蕉页", "2026-01-02 10:00:00")], dt="2026-02-02 00:00:00")
     db.table("pages_b", db="other", rows=[("http://b/%d" % i, "苹果 第%d页" % i, "b%d" % i, "2025-12-%02d" % (i + 1))
                                           for i in range(12)])
     db.table("pages_c", isa="u", rows=[("http://c/1", "苹果 香蕉", "灭活", "2026-01-01")])
