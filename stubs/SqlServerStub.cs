@@ -355,6 +355,11 @@ namespace landelia.stubs
             sql = Regex.Replace(sql, @"^delete\s+(?!from\b)", "delete from ", I);
             sql = Regex.Replace(sql, @"\bcontains\s*\(\s*([\w.]+)\s*,\s*(@\w+)\s*\)", "(instr($1,$2)>0)", I);
             sql = Regex.Replace(sql, @"\bint\s+identity\s*\(\s*\d+\s*,\s*\d+\s*\)(\s+not\s+null)?(\s+constraint\s+\w+)?(\s+primary\s+key)?", "integer primary key autoincrement", I);
+            if (Regex.IsMatch(sql, @"^create\s+table\b", I))
+            {
+                // STRICT: an int column refuses a value that is not an integer, as SQL Server does; other types are text.
+                sql = Regex.Replace(sql, @"\b(?:n?(?:var)?char\s*\(\s*\d+\s*\)|ntext|datetime(?!\s*\())", "text", I) + " strict";
+            }
             using (SqliteCommand command = new SqliteCommand(sql, conn))
             {
                 if (parameters != null)

@@ -50,10 +50,10 @@ class Db:
             conn.close()
 
     def table(self, name, host="localhost", db="content", isa="a", mode="manu", rows=(), dt="2026-01-01 00:00:00"):
-        """A content table (as web/build_t.txt makes it), registered in datatable; returns its id."""
+        """A content table (as the stand-in makes web/build_t.txt's), registered in datatable; returns its id."""
         self.run("drop table if exists " + name, db=db)
-        self.run("create table %s (id integer primary key autoincrement, url nvarchar(255),"
-                 " con ntext, tit nvarchar(255), dt datetime default (datetime('now','localtime')))" % name, db=db)
+        self.run("create table %s (id integer primary key autoincrement, url text,"
+                 " con text, tit text, dt text default (datetime('now','localtime'))) strict" % name, db=db)
         for row in rows:
             self.run("insert into %s (url,con,tit,dt) values (?,?,?,?)" % name, *row, db=db)
         self.run("insert into datatable (tablename,host,db,username,pass,isa,mode,dt) values (?,?,?,'sa','pw',?,?,?)",

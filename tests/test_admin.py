@@ -138,7 +138,9 @@ def test_add_database(db, admin):
 def test_add_spider_to_table(db, admin):
     a = db.table("pages_a")
     form = table_command(admin, a, "2")
-    assert "添加spider成功" in form.post("bt11", spiderid="9").text
+    assert 'value="id"' in form.response.text and "操作失败" in form.post("bt11", spiderid="id").text
+    assert db.run("select count(*) from tasktable") == [(0,)]
+    assert "添加spider成功" in table_command(admin, a, "2").post("bt11", spiderid="9").text
     assert db.run("select host,db,tb,comm,ismain from tasktable where tid=9") == [("localhost", "content", "pages_a", "s", "norm")]
 
 
@@ -157,6 +159,8 @@ def test_table_order(db, admin):
     assert "数据表id" in form.text and re.search(r"pages_a\s*\[活动\]", form.text)
     assert "设置成功" in form.post("bt8", tableid=str(a), tableorder="5").text
     assert table_row(db, a)[0][4] == 5
+    refused = admin().post("bt7").post("bt8", tableid=str(a), tableorder="abc")
+    assert "操作失败" in refused.text and table_row(db, a)[0][4] == 5
 
 
 def test_table_statistics(db, admin):
