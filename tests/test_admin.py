@@ -14,8 +14,10 @@ def test_login_sets_cookie_and_admin_needs_it(data_dir):
     forged = requests.get(BASE + "admin2.aspx", allow_redirects=False,
                           cookies={"webspider": "username=%s&pass=guess" % USER})
     assert forged.headers["Location"].endswith("log.aspx")
+    empty = requests.get(BASE + "admin2.aspx", allow_redirects=False, cookies={"webspider": ""})
+    assert empty.headers["Location"].endswith("log.aspx")
     right = Page(session, "log.aspx").post("LoginButton", user=USER, **{"pass": PASSWORD})
-    assert right.response.url.endswith("admin2.aspx") and "webspider" in session.cookies
+    assert right.response.url.endswith("admin2.aspx") and PASSWORD not in session.cookies["webspider"]
     assert right.response.history[0].status_code == 302
 
 

@@ -231,6 +231,7 @@ namespace landelia {
 			string tconstring=System.Configuration.ConfigurationSettings.AppSettings["constring2"]; 
 			SqlConnection myConnection=new SqlConnection(tconstring);
 			myConnection.Open();
+			try {
 			SqlCommand myCommand=new SqlCommand();
 			myCommand.Connection=myConnection;
 			SqlDataReader MyDataReader;
@@ -315,6 +316,10 @@ namespace landelia {
 			
 			}
 			myConnection.Close();
+			} catch(Exception ex) {
+				ms="操作失败 :"+ex.Message;
+				myConnection.Close();
+			}
 			ls=list();
 		}
         /// <summary>
@@ -664,7 +669,7 @@ namespace landelia {
 
 					tls+="<tr>";
                     
-                    tls+="<td><a title='主机名:"+MyDataReader["host"].ToString()+"数据库名:"+MyDataReader["db"].ToString()+"\n用户名:"+MyDataReader["username"].ToString()+"密码:"+MyDataReader["pass"].ToString()+"\n创建日期"+MyDataReader["dt"].ToString()+"'"+MyDataReader["username"].ToString()+">"+MyDataReader["id"].ToString()+"</a></td>";
+                    tls+="<td><a title='主机名:"+MyDataReader["host"].ToString()+"数据库名:"+MyDataReader["db"].ToString()+"\n用户名:"+MyDataReader["username"].ToString()+"密码:"+MyDataReader["pass"].ToString()+"\n创建日期"+MyDataReader["dt"].ToString()+"'>"+MyDataReader["id"].ToString()+"</a></td>";
 
 					if (ismain=="u") {
 						tls+="<td>"+MyDataReader["tablename"].ToString()+"</td>";
@@ -807,6 +812,7 @@ namespace landelia {
 				sql="use "+SplitStr[2]+"\n"+sql;
 				myCommand.CommandText=sql;
 				myCommand.ExecuteNonQuery();
+				myConnection.Close();
 
 
 				//登记到datatable表
@@ -894,6 +900,7 @@ namespace landelia {
 				myCommand.CommandText=sql;
 				myCommand.Parameters.Clear();
 				myCommand.ExecuteNonQuery();
+				myConnection.Close();
 					
 				//创建tablename表
 
@@ -997,7 +1004,11 @@ namespace landelia {
 			} else {
 				HttpCookie MyCookie=Request.Cookies["webspider"];
 
-				if ((MyCookie.Values["username"].ToString()!=user) || (MyCookie.Values["pass"].ToString()!=password)) Response.Redirect("log.aspx");
+				FormsAuthenticationTicket ticket=null;
+				try { ticket=FormsAuthentication.Decrypt(MyCookie.Value); } catch {}
+				if ((ticket==null) || ticket.Expired || (ticket.Name!=user)) Response.Redirect("log.aspx");
+				MyCookie.Value=FormsAuthentication.Encrypt(FormsAuthentication.RenewTicketIfOld(ticket));
+				Response.AppendCookie(MyCookie);
 			}
 		}
 
@@ -1172,7 +1183,7 @@ namespace landelia {
                                 if (tid != "")
                                 {
 
-                                    tempstr = tempstr + "&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;<a href=admin2.aspx?action=dotid&id=" + tid + "&mode=" + MyDataReader["ismain"].ToString() + "><img border=0 src=sp.gif>" + tid + "</a><b&nbsp;&nbsp" + MyDataReader["ismain"].ToString() + "&nbsp;&nbsp</b>";
+                                    tempstr = tempstr + "&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;<a href=admin2.aspx?action=dotid&id=" + tid + "&mode=" + MyDataReader["ismain"].ToString() + "><img border=0 src=sp.gif>" + tid + "</a><b>&nbsp;&nbsp" + MyDataReader["ismain"].ToString() + "&nbsp;&nbsp</b>";
                                     if (MyDataReader["comm"].ToString() == "b") tempstr = tempstr + "<img src='st.gif'>";
                                     else tempstr = tempstr + "<img src='stop.gif'>";
                                     if (MyDataReader["tid"].ToString() == getid() && getaction() == "dotid") tempstr = tempstr + "<img src='select.gif'>";

@@ -4,6 +4,7 @@ namespace landelia
     using System.Configuration;
     using System.Data.SqlClient;
     using System.Web;
+    using System.Web.Security;
     using System.Web.SessionState;
     using System.Web.UI;
     using System.Web.UI.HtmlControls;
@@ -25,9 +26,8 @@ namespace landelia
             string ck_pass = ConfigurationSettings.AppSettings["password"];
             if ((this.user.Text == ck_user) && (this.pass.Text == ck_pass))
             {
-                HttpCookie cookie = new HttpCookie("webspider");
-                cookie.Values.Add("username", ck_user);
-                cookie.Values.Add("pass", ck_pass);
+                HttpCookie cookie = FormsAuthentication.GetAuthCookie(ck_user, false);
+                cookie.Name = "webspider";
                 this.Response.AppendCookie(cookie);
                 this.Response.Redirect("admin2.aspx");
             }
