@@ -34,6 +34,12 @@ def data_dir():
         shutil.rmtree(data)
 
 
+def connections():
+    """Open connections to the stand-in (port 1433): pages that close theirs reuse one pooled connection."""
+    with open("/proc/net/tcp") as f:
+        return sum(1 for line in f if line.split()[1].endswith(":0599") and line.split()[3] == "01")
+
+
 class Db:
     """The stand-in's SQLite files: the tests put their own rows in and read what the pages left."""
 

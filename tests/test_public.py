@@ -3,7 +3,7 @@ from urllib.parse import quote
 
 import requests
 
-from conftest import BASE, Page
+from conftest import BASE, Page, connections
 
 
 def search(session, keyword, opor="0"):
@@ -52,7 +52,10 @@ def test_stored_copy_highlights_keywords(db):
     db.table("pages_a", rows=[("http://a/1", "红苹果和青苹果", "苹果大全", "2026-01-03 10:00:00")])
     s = requests.Session()
     link = re.search(r'href="(view\.aspx\?[^"]+)"', search(s, "苹果").text).group(1)
-    page = s.get(BASE + link.replace("&amp;", "&")).text
+    before = connections()
+    for _ in range(10):
+        page = s.get(BASE + link.replace("&amp;", "&")).text
+    assert connections() - before <= 2
     mark = "<font color=#e10900 style='BACKGROUND-COLOR: #8888ff' >苹果</font>"
     assert "<h3>%s大全</h3>" % mark in page and "2026-01-03 10:00:00" in page
     assert "红%s和青%s" % (mark, mark) in page
@@ -70,6 +73,10 @@ def test_submit_site_goes_to_spider_with_fewest_urls(db):
     db.spider(2, "pages_a")
     db.run("insert into list (url,tid,le) values ('http://old/',1,1)")
     s = requests.Session()
+    before = connections()
+    for _ in range(10):
+        s.get(BASE + "addsite.aspx")
+    assert connections() - before <= 2
     assert "您的网站已添加入本程序的搜索序列。" in submit(s, "http://new.example/", "2")
     assert db.run("select tid,le from list where url='http://new.example/'") == [(2, 2)]
     assert "webspider_addsite" in s.cookies

@@ -38,6 +38,7 @@ namespace landelia
                 this.tableName = this.reader["tablename"].ToString();
             }
             this.reader.Close();
+            conn.Close();
         }
 
         public int gettb()
@@ -63,13 +64,14 @@ namespace landelia
 
         public void Page_Load(object src, EventArgs e)
         {
+            SqlConnection conn = null;
             try
             {
                 this.url = Request.QueryString["url"];
                 this.url = this.url.Trim();
                 this.getdatatable();
                 string constring = this.constring;
-                SqlConnection conn = new SqlConnection(constring);
+                conn = new SqlConnection(constring);
                 conn.Open();
                 this.comm = new SqlCommand();
                 this.comm.Connection = conn;
@@ -94,6 +96,10 @@ namespace landelia
             }
             catch
             {
+                if (conn != null)
+                {
+                    conn.Close();
+                }
             }
         }
     }

@@ -53,7 +53,7 @@ namespace landelia
             {
                 this.boolOperator = "and";
             }
-            this.keyword = Request.QueryString["keyword"];
+            this.keyword = Request.QueryString["keyword"] ?? "";
             this.filterWords = this.filterString.Split(new char[] { ' ' });
             for (int i = 0; i < (this.filterWords.Length - 1); i++)
             {
@@ -119,7 +119,7 @@ namespace landelia
             int page = this.getcrpage();
             int tot = 0;
             string tlk = string.Concat(new object[] { "se.aspx?page=", page, "&server=", server, "&offset=", offset, "&keyword=", UrlParam(this.keyword), "&p=", this.pageNumber, "&opor=", UrlParam(this.operatorParam) });
-            while (res < 10)
+            while ((res < 10) && (server < this.constring.Length))
             {
                 sum++;
                 int pagesize = 10 - res;

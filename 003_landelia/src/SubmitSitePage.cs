@@ -56,6 +56,14 @@ namespace landelia
             this.taskDropdown.Visible = false;
         }
 
+        public void Page_Unload(object src, EventArgs e)
+        {
+            if (this.conn != null)
+            {
+                this.conn.Close();
+            }
+        }
+
         public string CheckTasksExist()
         {
             string sql = "select count(*) as ct from tasktable ";
