@@ -128,13 +128,14 @@ namespace landelia
                 return "";
             }
             string content = "";
+            System.Net.WebResponse webResponse = null;
             try
             {
                 Uri uri = new Uri(url);
                 Console.WriteLine(url);
                 System.Net.WebRequest webRequest = System.Net.WebRequest.Create(url);
                 webRequest.Timeout = SyncJob.RetryLimit;
-                System.Net.WebResponse webResponse = webRequest.GetResponse();
+                webResponse = webRequest.GetResponse();
                 if (uri.Equals(webResponse.ResponseUri) || (url.IndexOf(string.Intern(StringDecoder.Decode("", 269299936))) == -1 && url.IndexOf(string.Intern(StringDecoder.Decode("", 1354108234))) == -1))
                 {
                     string headers = webResponse.Headers.ToString().ToLower();
@@ -162,6 +163,13 @@ namespace landelia
                 message[3] = url;
                 Console.WriteLine(string.Concat(message));
                 result = "";
+            }
+            finally
+            {
+                if (webResponse != null)
+                {
+                    webResponse.Close();
+                }
             }
             return result;
         }
@@ -200,7 +208,7 @@ namespace landelia
                     }
                 }
                 int dotIndex = path.LastIndexOf(string.Intern(StringDecoder.Decode("", 1344745904)));
-                string extension = path.Substring(dotIndex + 1, 3);
+                string extension = dotIndex == -1 ? "" : path.Substring(dotIndex + 1, Math.Min(3, path.Length - dotIndex - 1));
                 if (extension == "")
                 {
                     return string.Intern(StringDecoder.Decode("", 1416185734));
@@ -350,8 +358,9 @@ namespace landelia
                         SyncJob.WorkerResults[this.ThreadId]++;
                         rowNumber++;
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        Console.WriteLine(ex.Message);
                     }
                 }
                 this.ResultTable.Clear();
