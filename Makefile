@@ -3,17 +3,20 @@
 MCS = mcs -nologo -nowarn:618,168,219,414
 DATA = data
 
+SITE = landelia/admin2.aspx.cs landelia/LoginPage.cs landelia/ResultViewPage.cs landelia/SearchPage.cs landelia/SubmitSitePage.cs
+SPIDER = landelia/SyncJob.cs landelia/PageCrawler.cs landelia/StringDecoder.cs
+
 all: web/bin/landelia.dll bin/spider.exe bin/spider.exe.config bin/sqlserver-stub.exe
 
-web/bin/landelia.dll: 001_landelia/src/*.cs 003_landelia/src/*.cs
+web/bin/landelia.dll: $(SITE)
 	mkdir -p web/bin
 	$(MCS) -target:library -out:$@ -r:System.Web -r:System.Data -r:System.Configuration $^
 
-bin/spider.exe: 002_landelia/src/*.cs
+bin/spider.exe: $(SPIDER)
 	mkdir -p bin
 	$(MCS) -out:$@ -r:System.Data -r:System.Configuration $^
 
-bin/spider.exe.config: 002_landelia/spider.exe.config
+bin/spider.exe.config: landelia/spider.exe.config
 	cp $< $@
 
 bin/sqlserver-stub.exe: stubs/SqlServerStub.cs
