@@ -4,7 +4,7 @@ MCS = mcs -nologo -nowarn:618,168,219,414
 DATA = data
 
 SITE = landelia/admin2.aspx.cs landelia/LoginPage.cs landelia/ResultViewPage.cs landelia/SearchPage.cs landelia/SubmitSitePage.cs
-SPIDER = landelia/SyncJob.cs landelia/PageCrawler.cs landelia/StringDecoder.cs
+SPIDER = landelia/Spider.cs landelia/PageCrawler.cs landelia/StringDecoder.cs
 
 all: web/bin/landelia.dll bin/spider.exe bin/spider.exe.config bin/sqlserver-stub.exe
 

@@ -85,7 +85,7 @@ namespace landelia
 
         public string GetBaseUrl(string url)
         {
-            bool flag;
+            bool isFolder;
             string result;
             int queryIndex = url.IndexOf(string.Intern(StringDecoder.Decode("", 962045634)));
             if (queryIndex != -1)
@@ -96,13 +96,13 @@ namespace landelia
             string path = uri.AbsolutePath;
             if ((path.LastIndexOf(string.Intern(StringDecoder.Decode("", 1888624401))) >= path.LastIndexOf(string.Intern(StringDecoder.Decode("", 1409806639))) || path.IndexOf(string.Intern(StringDecoder.Decode("", 102674004))) != -1) && path != string.Intern(StringDecoder.Decode("", 280841806)))
             {
-                flag = false;
+                isFolder = false;
             }
             else
             {
-                flag = true;
+                isFolder = true;
             }
-            if (flag)
+            if (isFolder)
             {
                 if (url.LastIndexOf(string.Intern(StringDecoder.Decode("", 1606811193))) != url.Length - 1)
                 {
@@ -134,7 +134,7 @@ namespace landelia
                 Uri uri = new Uri(url);
                 Console.WriteLine(url);
                 System.Net.WebRequest webRequest = System.Net.WebRequest.Create(url);
-                webRequest.Timeout = SyncJob.RetryLimit;
+                webRequest.Timeout = Spider.Timeout;
                 webResponse = webRequest.GetResponse();
                 if (uri.Equals(webResponse.ResponseUri) || (url.IndexOf(string.Intern(StringDecoder.Decode("", 269299936))) == -1 && url.IndexOf(string.Intern(StringDecoder.Decode("", 1354108234))) == -1))
                 {
@@ -198,7 +198,7 @@ namespace landelia
                 {
                     return string.Intern(StringDecoder.Decode("", 290512222));
                 }
-                string[] excluded = SyncJob.LookupTableName.Split('?');
+                string[] excluded = Spider.SkipPaths.Split('?');
                 for (int index = 0; index < excluded.Length; index++)
                 {
                     if (path.IndexOf(excluded[index]) != -1)
@@ -246,13 +246,13 @@ namespace landelia
         {
             string[] parts = new string[9];
             parts[0] = string.Intern(StringDecoder.Decode("", 1648071121));
-            parts[1] = SyncJob.Category;
+            parts[1] = Spider.Host;
             parts[2] = string.Intern(StringDecoder.Decode("", 764036546));
-            parts[3] = SyncJob.RecordKey;
+            parts[3] = Spider.Database;
             parts[4] = string.Intern(StringDecoder.Decode("", 341832474));
-            parts[5] = SyncJob.SecondaryKey;
+            parts[5] = Spider.UserName;
             parts[6] = string.Intern(StringDecoder.Decode("", 1603709807));
-            parts[7] = SyncJob.ThirdKey;
+            parts[7] = Spider.Password;
             parts[8] = string.Intern(StringDecoder.Decode("", 866149114));
             string connectionString = string.Concat(parts);
             this.Connection = new SqlConnection(connectionString);
@@ -294,30 +294,30 @@ namespace landelia
                 this.ExtractLinks(0);
                 this.ExtractTitle();
                 this.StripMarkup();
-                DataRow dataRows = this.ResultTable.NewRow();
-                dataRows[string.Intern(StringDecoder.Decode("", 1346417629))] = this.StartUrl;
-                dataRows[string.Intern(StringDecoder.Decode("", 1440999085))] = this.PageContent;
-                dataRows[string.Intern(StringDecoder.Decode("", 795526280))] = this.Title;
-                this.ResultTable.Rows.Add(dataRows);
+                DataRow pageRow = this.ResultTable.NewRow();
+                pageRow[string.Intern(StringDecoder.Decode("", 1346417629))] = this.StartUrl;
+                pageRow[string.Intern(StringDecoder.Decode("", 1440999085))] = this.PageContent;
+                pageRow[string.Intern(StringDecoder.Decode("", 795526280))] = this.Title;
+                this.ResultTable.Rows.Add(pageRow);
                 this.ResultTable.AcceptChanges();
                 this.CrawlLinks();
                 SqlCommand sqlCommand = new SqlCommand();
                 sqlCommand.Connection = this.Connection;
-                SyncJob.WorkerResults[this.ThreadId] = 0;
+                Spider.WorkerResults[this.ThreadId] = 0;
                 int rowNumber = 1;
                 foreach (DataRow resultRow in this.ResultTable.Rows)
                 {
                     try
                     {
-                        if (SyncJob.FinalizeCommand == string.Intern(StringDecoder.Decode("", 1142102113)))
+                        if (Spider.IsMain == string.Intern(StringDecoder.Decode("", 1142102113)))
                         {
-                            string[] procedures = SyncJob.ProcedureName.Split(new char[] { '?' });
-                            for (int index = 0; index < procedures.Length; index++)
+                            string[] tables = Spider.TableNames.Split(new char[] { '?' });
+                            for (int index = 0; index < tables.Length; index++)
                             {
                                 string value = resultRow[string.Intern(StringDecoder.Decode("", 1011059046))].ToString().Replace(string.Intern(StringDecoder.Decode("", 1869933092)), string.Intern(StringDecoder.Decode("", 179892874)));
                                 string[] countParts = new string[5];
                                 countParts[0] = string.Intern(StringDecoder.Decode("", 265229735));
-                                countParts[1] = procedures[index];
+                                countParts[1] = tables[index];
                                 countParts[2] = string.Intern(StringDecoder.Decode("", 242271318));
                                 countParts[3] = value;
                                 countParts[4] = string.Intern(StringDecoder.Decode("", 1503650944));
@@ -328,7 +328,7 @@ namespace landelia
                                 {
                                     string[] updateParts = new string[5];
                                     updateParts[0] = string.Intern(StringDecoder.Decode("", 1382700697));
-                                    updateParts[1] = procedures[index];
+                                    updateParts[1] = tables[index];
                                     updateParts[2] = string.Intern(StringDecoder.Decode("", 1487694299));
                                     updateParts[3] = value;
                                     updateParts[4] = string.Intern(StringDecoder.Decode("", 1973744210));
@@ -345,7 +345,7 @@ namespace landelia
                         }
                         string[] insertParts = new string[9];
                         insertParts[0] = string.Intern(StringDecoder.Decode("", 1469143124));
-                        insertParts[1] = SyncJob.BatchName;
+                        insertParts[1] = Spider.TableName;
                         insertParts[2] = string.Intern(StringDecoder.Decode("", 240553280));
                         insertParts[3] = resultRow[string.Intern(StringDecoder.Decode("", 645770093))].ToString().Replace(string.Intern(StringDecoder.Decode("", 1908325177)), string.Intern(StringDecoder.Decode("", 824615646)));
                         insertParts[4] = string.Intern(StringDecoder.Decode("", 740662079));
@@ -355,7 +355,7 @@ namespace landelia
                         insertParts[8] = string.Intern(StringDecoder.Decode("", 251242050));
                         sqlCommand.CommandText = string.Concat(insertParts);
                         sqlCommand.ExecuteNonQuery();
-                        SyncJob.WorkerResults[this.ThreadId]++;
+                        Spider.WorkerResults[this.ThreadId]++;
                         rowNumber++;
                     }
                     catch (Exception ex)
@@ -378,7 +378,7 @@ namespace landelia
             for (int index = 0; index < this.LinkCount; index++)
             {
                 int level = int.Parse(this.LinkTable.Rows[index][string.Intern(StringDecoder.Decode("", 69768105))].ToString());
-                if (crawled > SyncJob.FallbackLimit - 2)
+                if (crawled > Spider.MaxPages - 2)
                 {
                     return;
                 }
@@ -407,11 +407,11 @@ namespace landelia
                     message[6] = string.Intern(StringDecoder.Decode("", 619383029));
                     message[7] = url;
                     Console.WriteLine(string.Concat(message));
-                    DataRow dataRows = this.ResultTable.NewRow();
-                    dataRows[string.Intern(StringDecoder.Decode("", 1423816933))] = url;
-                    dataRows[string.Intern(StringDecoder.Decode("", 600919379))] = this.PageContent;
-                    dataRows[string.Intern(StringDecoder.Decode("", 1327524760))] = this.Title;
-                    this.ResultTable.Rows.Add(dataRows);
+                    DataRow pageRow = this.ResultTable.NewRow();
+                    pageRow[string.Intern(StringDecoder.Decode("", 1423816933))] = url;
+                    pageRow[string.Intern(StringDecoder.Decode("", 600919379))] = this.PageContent;
+                    pageRow[string.Intern(StringDecoder.Decode("", 1327524760))] = this.Title;
+                    this.ResultTable.Rows.Add(pageRow);
                     crawled++;
                     GC.Collect();
                 }

@@ -38,12 +38,12 @@ namespace landelia
         public void Page_Load(object src, EventArgs e)
         {
             this.infoLabel.Text = "<font color=black size=-1>webinfo免费提供</font>";
-            if (this.GetAuthFlag() == 1)
+            if (this.GetNewSearchFlag() == 1)
             {
                 Session["lk"] = "";
                 this.total = 1L;
             }
-            this.pageNumber = this.GetPageGroup();
+            this.pageNumber = this.GetPageNumber();
             this.operatorParam = Request.QueryString["opor"];
             if (this.operatorParam == "1")
             {
@@ -209,7 +209,7 @@ namespace landelia
             return res;
         }
 
-        public int GetAuthFlag()
+        public int GetNewSearchFlag()
         {
             int res;
             try
@@ -230,7 +230,7 @@ namespace landelia
             return res;
         }
 
-        public int GetPageGroup()
+        public int GetPageNumber()
         {
             int res;
             try

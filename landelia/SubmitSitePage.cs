@@ -148,11 +148,11 @@ namespace landelia
 
         public void add_action(object src, CommandEventArgs e)
         {
-            string tyus = ConfigurationSettings.AppSettings["open"];
+            string open = ConfigurationSettings.AppSettings["open"];
             HttpCookie cookie = base.Request.Cookies["webspider_addsite"];
             if (this.ckuser() == "no")
             {
-                if ((cookie != null) || (tyus == "no"))
+                if ((cookie != null) || (open == "no"))
                 {
                     this.statusLabel.Text = "登录站点暂时停止。请稍后再试";
                     this.enableButton.Visible = false;

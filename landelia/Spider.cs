@@ -8,27 +8,27 @@ namespace landelia
 
     // The spider: mono spider.exe <tid>. While its tasktable row says 'b' it crawls the URLs of its list
     // into its table with PageCrawler; at 's' it waits.
-    public class SyncJob
+    public class Spider
     {
-        public static string Category;
-        public static string RecordKey;
-        public static string SecondaryKey;
-        public static string ThirdKey;
-        public static string BatchName;
-        public static string FinalizeCommand;
-        public static string ProcedureName;
-        public static string LookupTableName;
-        public static int RetryLimit;
-        public static int FallbackLimit;
+        public static string Host;
+        public static string Database;
+        public static string UserName;
+        public static string Password;
+        public static string TableName;
+        public static string IsMain;
+        public static string TableNames;
+        public static string SkipPaths;
+        public static int Timeout;
+        public static int MaxPages;
         public static int[] WorkerResults;
 
         public static void Main(string[] args)
         {
             string tid = args[0];
             string constring = ConfigurationSettings.AppSettings["constring2"];
-            RetryLimit = int.Parse(ConfigurationSettings.AppSettings["timeout"]);
-            FallbackLimit = int.Parse(ConfigurationSettings.AppSettings["maxpages"]);
-            LookupTableName = ConfigurationSettings.AppSettings["skippath"];
+            Timeout = int.Parse(ConfigurationSettings.AppSettings["timeout"]);
+            MaxPages = int.Parse(ConfigurationSettings.AppSettings["maxpages"]);
+            SkipPaths = ConfigurationSettings.AppSettings["skippath"];
             int wait = int.Parse(ConfigurationSettings.AppSettings["wait"]);
             while (true)
             {
@@ -41,24 +41,24 @@ namespace landelia
                 while (dr.Read())
                 {
                     state = dr["comm"].ToString();
-                    Category = dr["host"].ToString();
-                    RecordKey = dr["db"].ToString();
-                    SecondaryKey = dr["username"].ToString();
-                    ThirdKey = dr["pass"].ToString();
-                    BatchName = dr["tb"].ToString();
-                    FinalizeCommand = dr["ismain"].ToString();
+                    Host = dr["host"].ToString();
+                    Database = dr["db"].ToString();
+                    UserName = dr["username"].ToString();
+                    Password = dr["pass"].ToString();
+                    TableName = dr["tb"].ToString();
+                    IsMain = dr["ismain"].ToString();
                 }
                 dr.Close();
                 if (state == "b")
                 {
                     comm.CommandText = "select tablename from datatable where host=@host and db=@db";
-                    comm.Parameters.AddWithValue("@host", Category);
-                    comm.Parameters.AddWithValue("@db", RecordKey);
+                    comm.Parameters.AddWithValue("@host", Host);
+                    comm.Parameters.AddWithValue("@db", Database);
                     dr = comm.ExecuteReader();
-                    ProcedureName = "";
+                    TableNames = "";
                     while (dr.Read())
                     {
-                        ProcedureName = ProcedureName + (ProcedureName == "" ? "" : "?") + dr["tablename"].ToString();
+                        TableNames = TableNames + (TableNames == "" ? "" : "?") + dr["tablename"].ToString();
                     }
                     dr.Close();
                     comm.CommandText = "select url,le from list where tid=@tid";
@@ -89,7 +89,7 @@ namespace landelia
                     conn.Open();
                     comm.CommandText = "update datatable set tot=tot+@tot where tablename=@tb and host=@host and db=@db";
                     comm.Parameters.AddWithValue("@tot", tot.ToString());
-                    comm.Parameters.AddWithValue("@tb", BatchName);
+                    comm.Parameters.AddWithValue("@tb", TableName);
                     comm.ExecuteNonQuery();
                     Console.WriteLine("spider " + tid + " 本轮保存 " + tot + " 页");
                 }
