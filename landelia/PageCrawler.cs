@@ -37,7 +37,7 @@ namespace landelia
                 try
                 {
                     DataRow linkRow = this.LinkTable.NewRow();
-                    string link = matches[index].Groups[string.Intern(StringDecoder.Decode("", 1499180940))].Value.ToString();
+                    string link = matches[index].Groups[string.Intern(StringDecoder.Decode("", 1499180940))].Value;
                     if (link != "" && link != string.Intern(StringDecoder.Decode("", 1411402049)))
                     {
                         if (link.Length < 7)
@@ -138,7 +138,6 @@ namespace landelia
                 webResponse = webRequest.GetResponse();
                 if (uri.Equals(webResponse.ResponseUri) || (url.IndexOf(string.Intern(StringDecoder.Decode("", 269299936))) == -1 && url.IndexOf(string.Intern(StringDecoder.Decode("", 1354108234))) == -1))
                 {
-                    string headers = webResponse.Headers.ToString().ToLower();
                     System.IO.Stream stream = webResponse.GetResponseStream();
                     System.IO.StreamReader streamReader = new System.IO.StreamReader(stream, System.Text.Encoding.Default);
                     content = streamReader.ReadToEnd();
@@ -156,12 +155,7 @@ namespace landelia
             }
             catch
             {
-                object[] message = new object[4];
-                message[0] = string.Intern(StringDecoder.Decode("", 379130386));
-                message[1] = this.ThreadId;
-                message[2] = string.Intern(StringDecoder.Decode("", 1342557259));
-                message[3] = url;
-                Console.WriteLine(string.Concat(message));
+                Console.WriteLine(string.Intern(StringDecoder.Decode("", 379130386)) + this.ThreadId + string.Intern(StringDecoder.Decode("", 1342557259)) + url);
                 result = "";
             }
             finally
@@ -244,17 +238,11 @@ namespace landelia
 
         public void Crawl()
         {
-            string[] parts = new string[9];
-            parts[0] = string.Intern(StringDecoder.Decode("", 1648071121));
-            parts[1] = Spider.Host;
-            parts[2] = string.Intern(StringDecoder.Decode("", 764036546));
-            parts[3] = Spider.Database;
-            parts[4] = string.Intern(StringDecoder.Decode("", 341832474));
-            parts[5] = Spider.UserName;
-            parts[6] = string.Intern(StringDecoder.Decode("", 1603709807));
-            parts[7] = Spider.Password;
-            parts[8] = string.Intern(StringDecoder.Decode("", 866149114));
-            string connectionString = string.Concat(parts);
+            string connectionString = string.Intern(StringDecoder.Decode("", 1648071121)) + Spider.Host
+                + string.Intern(StringDecoder.Decode("", 764036546)) + Spider.Database
+                + string.Intern(StringDecoder.Decode("", 341832474)) + Spider.UserName
+                + string.Intern(StringDecoder.Decode("", 1603709807)) + Spider.Password
+                + string.Intern(StringDecoder.Decode("", 866149114));
             this.Connection = new SqlConnection(connectionString);
             this.Connection.Open();
             this.LinkTable = new DataTable(string.Intern(StringDecoder.Decode("", 1569796078)));
@@ -315,45 +303,27 @@ namespace landelia
                             for (int index = 0; index < tables.Length; index++)
                             {
                                 string value = resultRow[string.Intern(StringDecoder.Decode("", 1011059046))].ToString().Replace(string.Intern(StringDecoder.Decode("", 1869933092)), string.Intern(StringDecoder.Decode("", 179892874)));
-                                string[] countParts = new string[5];
-                                countParts[0] = string.Intern(StringDecoder.Decode("", 265229735));
-                                countParts[1] = tables[index];
-                                countParts[2] = string.Intern(StringDecoder.Decode("", 242271318));
-                                countParts[3] = value;
-                                countParts[4] = string.Intern(StringDecoder.Decode("", 1503650944));
-                                sqlCommand.CommandText = string.Concat(countParts);
+                                sqlCommand.CommandText = string.Intern(StringDecoder.Decode("", 265229735)) + tables[index] + string.Intern(StringDecoder.Decode("", 242271318)) + value + string.Intern(StringDecoder.Decode("", 1503650944));
                                 int count = (int)sqlCommand.ExecuteScalar();
                                 sqlCommand.ExecuteNonQuery();
                                 if (count != 0)
                                 {
-                                    string[] updateParts = new string[5];
-                                    updateParts[0] = string.Intern(StringDecoder.Decode("", 1382700697));
-                                    updateParts[1] = tables[index];
-                                    updateParts[2] = string.Intern(StringDecoder.Decode("", 1487694299));
-                                    updateParts[3] = value;
-                                    updateParts[4] = string.Intern(StringDecoder.Decode("", 1973744210));
-                                    string updateSql = string.Concat(updateParts);
-                                    Console.WriteLine(string.Concat(count, string.Intern(StringDecoder.Decode("", 2076302548)), rowNumber));
+                                    string updateSql = string.Intern(StringDecoder.Decode("", 1382700697)) + tables[index] + string.Intern(StringDecoder.Decode("", 1487694299)) + value + string.Intern(StringDecoder.Decode("", 1973744210));
+                                    Console.WriteLine(count + string.Intern(StringDecoder.Decode("", 2076302548)) + rowNumber);
                                     sqlCommand.CommandText = updateSql;
                                     sqlCommand.ExecuteNonQuery();
                                 }
                                 else
                                 {
-                                    Console.WriteLine(string.Concat(string.Intern(StringDecoder.Decode("", 1835471826)), rowNumber));
+                                    Console.WriteLine(string.Intern(StringDecoder.Decode("", 1835471826)) + rowNumber);
                                 }
                             }
                         }
-                        string[] insertParts = new string[9];
-                        insertParts[0] = string.Intern(StringDecoder.Decode("", 1469143124));
-                        insertParts[1] = Spider.TableName;
-                        insertParts[2] = string.Intern(StringDecoder.Decode("", 240553280));
-                        insertParts[3] = resultRow[string.Intern(StringDecoder.Decode("", 645770093))].ToString().Replace(string.Intern(StringDecoder.Decode("", 1908325177)), string.Intern(StringDecoder.Decode("", 824615646)));
-                        insertParts[4] = string.Intern(StringDecoder.Decode("", 740662079));
-                        insertParts[5] = resultRow[string.Intern(StringDecoder.Decode("", 304490449))].ToString().Replace(string.Intern(StringDecoder.Decode("", 1837753502)), string.Intern(StringDecoder.Decode("", 1630186078))).Replace(string.Intern(StringDecoder.Decode("", 2095334473)), "").Replace(string.Intern(StringDecoder.Decode("", 1319864534)), string.Intern(StringDecoder.Decode("", 1139713653))).Replace(string.Intern(StringDecoder.Decode("", 1428650980)), string.Intern(StringDecoder.Decode("", 1615622874)));
-                        insertParts[6] = string.Intern(StringDecoder.Decode("", 919153110));
-                        insertParts[7] = resultRow[string.Intern(StringDecoder.Decode("", 346515951))].ToString().Replace(string.Intern(StringDecoder.Decode("", 303943406)), string.Intern(StringDecoder.Decode("", 1560265919)));
-                        insertParts[8] = string.Intern(StringDecoder.Decode("", 251242050));
-                        sqlCommand.CommandText = string.Concat(insertParts);
+                        sqlCommand.CommandText = string.Intern(StringDecoder.Decode("", 1469143124)) + Spider.TableName
+                            + string.Intern(StringDecoder.Decode("", 240553280)) + resultRow[string.Intern(StringDecoder.Decode("", 645770093))].ToString().Replace(string.Intern(StringDecoder.Decode("", 1908325177)), string.Intern(StringDecoder.Decode("", 824615646)))
+                            + string.Intern(StringDecoder.Decode("", 740662079)) + resultRow[string.Intern(StringDecoder.Decode("", 304490449))].ToString().Replace(string.Intern(StringDecoder.Decode("", 1837753502)), string.Intern(StringDecoder.Decode("", 1630186078))).Replace(string.Intern(StringDecoder.Decode("", 2095334473)), "").Replace(string.Intern(StringDecoder.Decode("", 1319864534)), string.Intern(StringDecoder.Decode("", 1139713653))).Replace(string.Intern(StringDecoder.Decode("", 1428650980)), string.Intern(StringDecoder.Decode("", 1615622874)))
+                            + string.Intern(StringDecoder.Decode("", 919153110)) + resultRow[string.Intern(StringDecoder.Decode("", 346515951))].ToString().Replace(string.Intern(StringDecoder.Decode("", 303943406)), string.Intern(StringDecoder.Decode("", 1560265919)))
+                            + string.Intern(StringDecoder.Decode("", 251242050));
                         sqlCommand.ExecuteNonQuery();
                         Spider.WorkerResults[this.ThreadId]++;
                         rowNumber++;
@@ -397,16 +367,8 @@ namespace landelia
                     }
                     this.ExtractTitle();
                     this.StripMarkup();
-                    object[] message = new object[8];
-                    message[0] = string.Intern(StringDecoder.Decode("", 844859877));
-                    message[1] = this.ThreadId;
-                    message[2] = string.Intern(StringDecoder.Decode("", 505969008));
-                    message[3] = level;
-                    message[4] = string.Intern(StringDecoder.Decode("", 1900461147));
-                    message[5] = index * 100 / this.LinkCount;
-                    message[6] = string.Intern(StringDecoder.Decode("", 619383029));
-                    message[7] = url;
-                    Console.WriteLine(string.Concat(message));
+                    Console.WriteLine(string.Intern(StringDecoder.Decode("", 844859877)) + this.ThreadId + string.Intern(StringDecoder.Decode("", 505969008)) + level
+                        + string.Intern(StringDecoder.Decode("", 1900461147)) + index * 100 / this.LinkCount + string.Intern(StringDecoder.Decode("", 619383029)) + url);
                     DataRow pageRow = this.ResultTable.NewRow();
                     pageRow[string.Intern(StringDecoder.Decode("", 1423816933))] = url;
                     pageRow[string.Intern(StringDecoder.Decode("", 600919379))] = this.PageContent;

@@ -70,8 +70,7 @@ namespace landelia
                 this.url = Request.QueryString["url"];
                 this.url = this.url.Trim();
                 this.getdatatable();
-                string constring = this.constring;
-                conn = new SqlConnection(constring);
+                conn = new SqlConnection(this.constring);
                 conn.Open();
                 this.comm = new SqlCommand();
                 this.comm.Connection = conn;

@@ -118,7 +118,7 @@ namespace landelia
             int sum = 0;
             int page = this.getcrpage();
             int tot = 0;
-            string tlk = string.Concat(new object[] { "se.aspx?page=", page, "&server=", server, "&offset=", offset, "&keyword=", UrlParam(this.keyword), "&p=", this.pageNumber, "&opor=", UrlParam(this.operatorParam) });
+            string tlk = "se.aspx?page=" + page + "&server=" + server + "&offset=" + offset + "&keyword=" + UrlParam(this.keyword) + "&p=" + this.pageNumber + "&opor=" + UrlParam(this.operatorParam);
             while ((res < 10) && (server < this.constring.Length))
             {
                 sum++;
@@ -134,9 +134,7 @@ namespace landelia
                     this.results[tot, 5] = this.currentTable.Rows[i]["id"].ToString();
                     tot++;
                 }
-                int p = this.currentTable.Rows.Count;
-                res += p;
-
+                res += this.currentTable.Rows.Count;
                 if (res < 10)
                 {
                     page = 1;

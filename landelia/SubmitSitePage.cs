@@ -100,7 +100,7 @@ namespace landelia
             {
                 return "err";
             }
-            long mintotal = 0x5af3107a3fffL;
+            long mintotal = 99999999999999L;
             string mintask = "";
             for (int i = 0; i < tbid.Length; i++)
             {
