@@ -401,14 +401,8 @@ namespace landelia {
 
 			
 				try {
-					StreamReader ms=new StreamReader(Server.MapPath(".")+"\\build_d.txt");
-					
-					try {
-						this.file.Text= ms.ReadToEnd();
-						
-					} finally {
-						if( ms!= null )
-							((IDisposable)ms).Dispose();
+					using (StreamReader reader=new StreamReader(Server.MapPath(".")+"\\build_d.txt")) {
+						this.file.Text= reader.ReadToEnd();
 					}
 						
 
@@ -631,9 +625,9 @@ namespace landelia {
 			this.tb2.Text="主机名|用户名|数据库名|密码|表名|全文目录名|全文目录路径";
 			
 			try {
-				using (StreamReader ms=new StreamReader(Server.MapPath(".")+"\\build_d.txt")) {
+				using (StreamReader reader=new StreamReader(Server.MapPath(".")+"\\build_d.txt")) {
 						
-						this.file.Text= ms.ReadToEnd();
+						this.file.Text= reader.ReadToEnd();
 						
 				}
 			} catch(Exception ex) {	
@@ -800,13 +794,9 @@ namespace landelia {
 				//之后测试填充id表
 
 				
-				StreamReader reader=new StreamReader(Server.MapPath(".")+"\\build_t.txt");
-				try {
+				using (StreamReader reader=new StreamReader(Server.MapPath(".")+"\\build_t.txt")) {
 					sql= reader.ReadToEnd().Replace("tablename",SplitStr[4]).Replace("indexname",SplitStr[5]).Replace("pathname",SplitStr[6]); 
-				} finally {
-					if( reader!= null )
-						((IDisposable)reader).Dispose();
-					}
+				}
 						
 				
 				sql="use "+SplitStr[2]+"\n"+sql;
@@ -887,13 +877,9 @@ namespace landelia {
 				string [] SplitStr=constring.Split(sep);
 
 				sql="";
-				StreamReader reader=new StreamReader(Server.MapPath(".")+"\\build_t.txt");
-				try {
+				using (StreamReader reader=new StreamReader(Server.MapPath(".")+"\\build_t.txt")) {
 					sql= reader.ReadToEnd().Replace("tablename",SplitStr[0]).Replace("indexname",SplitStr[1]).Replace("pathname",SplitStr[2]); 
-				} finally {
-					if( reader!= null )
-						((IDisposable)reader).Dispose();
-					}
+				}
 						
 				
 				myCommand.Connection=myConnection;
