@@ -2,7 +2,7 @@ namespace landelia
 {
     using System;
 
-    // PageCrawler's strings are kept hidden behind these keys; by the owner's rule they are not decoded here,
+    // PageCrawler's strings are kept hidden behind these keys and are not decoded here,
     // so every call says so instead of handing back text.
     public class StringDecoder
     {
